@@ -73,15 +73,16 @@ public sealed class JobTests : IDisposable
         foreach (var (host, port, plays) in new[]
                  {
                      ("VALHEIM.HOST.EXAMPLE.", 2456, true), ("valheim.host.example", 2457, false),
-                     ("other.example", 2456, false), ("127.0.0.1", 2456, true), ("127.0.0.2", 2456, false)
+                     ("other.example", 2456, false), ("127.0.0.2", 2456, false), ("127.0.0.1", 2456, true)
                  })
         {
             menu.JoinServer(new ServerJoinDataDedicated(host, (ushort)port));
             Assert.True(plays == Plays(), host);
         }
 
-        // A later join ends the film; a local world or a lobby starts none.
+        // The last case still plays: a later transition ends it; a local world or a lobby starts none.
         var first = Film();
+        Assert.True(first);
         menu.StartWorld();
         menu.JoinServer(new ServerJoinData(ServerJoinDataType.Lobby));
         Engine.Step();
