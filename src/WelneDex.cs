@@ -247,7 +247,7 @@ namespace ZenteRix
                 // player stays null until Prepare succeeds, so each frame after a decision tries
                 // once; a throw goes to Failed, which ignores its first argument.
                 try { Prepare(); }
-                catch (Exception ending) { Failed(player, ending.Message); }
+                catch (Exception error) { Failed(player, error.Message); }
             }
         }
 
